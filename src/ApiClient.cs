@@ -159,8 +159,8 @@ public class ApiClient
         res.EnsureSuccessStatusCode();
         // This is null when the server sends no Content-Length, and the progress total stays null.
         var total = res.Content.Headers.ContentLength;
-        await using (var origen = await res.Content.ReadAsStreamAsync(ct))
-        await using (var fichero = File.Create(destino))
+        using (var origen = await res.Content.ReadAsStreamAsync(ct))
+        using (var fichero = File.Create(destino))
         {
             var buffer = new byte[81920];
             long leidoTotal = 0;

@@ -22,7 +22,7 @@ public class PairingForm : Form
 	public PairingForm(string apiBase)
 	{
 		// At 144 DPI this gives s = 1.5, so pad = 30 and the width is 705 pixels.
-		float s = DeviceDpi / 96f;     // escala a la resolucion de pantalla
+		float s = UiTheme.Escala();     // escala a la resolucion de pantalla
 		int pad = (int)(20 * s);
 		int ancho = (int)(470 * s);
 		// The scroll bar width is reserved so text wraps the same way whether or not the scroll
@@ -179,7 +179,7 @@ public class SnapshotForm : Form
 
 	public SnapshotForm(Snapshot snap, bool tournamentActive = false)
 	{
-		float s = DeviceDpi / 96f;
+		float s = UiTheme.Escala();
 		int pad = (int)(17 * s);
 
 		Text          = "NorviRia — Datos recolectados de este PC";
@@ -284,7 +284,7 @@ public class WelcomeForm : Form
 	/// <param name="foto">Imagen ya descargada de su foto de perfil (puede ser null).</param>
 	public WelcomeForm(PerfilJugador perfil, Image foto)
 	{
-		float s = DeviceDpi / 96f;
+		float s = UiTheme.Escala();
 		int pad = (int)(22 * s);
 		int ancho = (int)(470 * s);
 		int contenido = ancho - pad * 2;
@@ -427,7 +427,7 @@ public class UpdateForm : Form
 		// el cierre normal del programa.
 		_cts = CancellationTokenSource.CreateLinkedTokenSource(externo);
 
-		float s   = DeviceDpi / 96f;
+		float s   = UiTheme.Escala();
 		int pad   = (int)(20 * s);
 		int ancho = (int)(470 * s);
 		int cont  = ancho - pad * 2;

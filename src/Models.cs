@@ -337,6 +337,17 @@ public class DriverInfo
     public string? start_mode { get; set; }
 }
 
+/// <summary>Sondeo de procesos: cuantos se miraron y que reglas casaron.</summary>
+public class ProcessScan
+{
+    /// <summary>
+    /// "checked" is a C# keyword, mapped the same way as "class" on PciDevice.
+    /// </summary>
+    [System.Text.Json.Serialization.JsonPropertyName("checked")]
+    public int Checked { get; set; }
+    public List<ProcessMatch> matches { get; set; } = new();
+}
+
 public class ProcessMatch
 {
     public string? rule { get; set; }

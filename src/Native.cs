@@ -217,10 +217,10 @@ internal static class Native
             for (int i = 0; i < num; i++)
             {
                 var r = Marshal.PtrToStructure<MIB_IPNETROW>(fila);
-                // Only 6-byte hardware addresses are kept. The range operator copies the first 6
-                // of the 8-byte array.
+                // Only 6-byte hardware addresses are kept. Take copies the first 6 of the 8-byte
+                // array.
                 if (r.dwPhysAddrLen == 6 && r.bPhysAddr != null)
-                    salida.Add(new ArpEntry(r.bPhysAddr[..6], (uint)r.dwAddr, r.dwType));
+                    salida.Add(new ArpEntry(r.bPhysAddr.Take(6).ToArray(), (uint)r.dwAddr, r.dwType));
                 fila += tam;
             }
         }

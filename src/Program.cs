@@ -32,3 +32,16 @@ internal static class Program
         Application.Run(new TrayContext());
     }
 }
+
+/// <summary>
+/// Lo que el SDK de .NET 8 genera para WinForms y net48 no trae: estilos visuales y
+/// dibujo de texto GDI+ desactivado por defecto.
+/// </summary>
+internal static class ApplicationConfiguration
+{
+    public static void Initialize()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+    }
+}
