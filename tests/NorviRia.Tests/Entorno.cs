@@ -1,3 +1,4 @@
+using System.Net.Http;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
@@ -25,4 +26,40 @@ static class Entorno
         l.Stop();
         return p;
     }
+}
+
+/// <summary>El stand-in del backend arrancado en un puerto libre, con su carpeta de datos propia.</summary>
+sealed class Backend : IDisposable
+{
+    public readonly string Datos = Path.Combine(Path.GetTempPath(), "norviria-datos-" + Guid.NewGuid().ToString("N"));
+    public readonly Stubs.Servidor Servidor;
+    public string Base => Servidor.Base;
+
+    public Backend(Stubs.Opciones? o = null)
+    {
+        o ??= new Stubs.Opciones();
+        o.Puerto = Entorno.PuertoLibre();
+        o.Datos = Datos;
+        Servidor = new Stubs.Servidor(o);
+        Servidor.Start();
+    }
+
+    /// <summary>Lo que hace el boton "Vincular mi PC" de la web.</summary>
+    public string NuevoCodigo(string usuario = "ana")
+    {
+        using var http = new HttpClient();
+        var r = http.PostAsync(Base + "/api/verify/pair/code",
+            new StringContent($"{{\"username\":\"{usuario}\",\"gamertag\":\"{usuario}#7\"}}")).Result;
+        return System.Text.Json.JsonDocument.Parse(r.Content.ReadAsStringAsync().Result).RootElement.GetProperty("code").GetString()!;
+    }
+
+    /// <summary>Un ApiClient ya vinculado con un codigo nuevo.</summary>
+    public async Task<ApiClient> Vinculado(bool gzip = false)
+    {
+        var api = new ApiClient(Base, null, gzip);
+        api.SetToken((await api.PairClaim(NuevoCodigo(), "huella", "26200.1")).device_token);
+        return api;
+    }
+
+    public void Dispose() => Servidor.Dispose();
 }
