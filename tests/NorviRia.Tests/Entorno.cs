@@ -3,6 +3,9 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 
+// Las pruebas comparten variables de entorno (WMI_DATA) y el log del agente: una a una.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace NorviRia.Tests;
 
 /// <summary>Arreglos comunes de las pruebas.</summary>
@@ -16,6 +19,14 @@ static class Entorno
         var dir = Path.Combine(Path.GetTempPath(), "norviria-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
+    }
+
+    /// <summary>Escribe los datos de WMI de la prueba y apunta WMI_DATA a ellos.</summary>
+    public static void Wmi(object datos)
+    {
+        var f = Path.GetTempFileName();
+        File.WriteAllText(f, System.Text.Json.JsonSerializer.Serialize(datos));
+        Environment.SetEnvironmentVariable("WMI_DATA", f);
     }
 
     public static int PuertoLibre()
