@@ -258,7 +258,7 @@ namespace NorviRia
         }
 
         /// Versión completa del SO ("26200.8117"): Build + UBR. null si no se puede leer.
-        static string OsBuild()
+        internal static string OsBuild()
         {
             try
             {

@@ -144,7 +144,7 @@ public class CodeInput : Panel
 		};
 		_caja.TextChanged += (_, _) => Formatear();
 		Controls.Add(_caja);
-		Size = new Size(_caja.Width, _caja.PreferredHeight);
+		Size = new Size(_caja.Width, _caja.Height);
 	}
 
 	/// <summary>Quita lo que no es letra o cifra, corta al largo y vuelve a poner los guiones.</summary>

@@ -199,11 +199,11 @@ public sealed class Servidor : IDisposable
     object Reclamar(JsonElement c)
     {
         var code = Texto(c, "code")?.Trim().ToUpperInvariant();
-        if (string.IsNullOrEmpty(code)) throw new Fallo(400, "falta el codigo");
+        if (string.IsNullOrEmpty(code)) throw new Fallo(400, "falta el código");
         lock (_gate)
         {
-            if (!_codigos.TryGetValue(code!, out var k) || k.usado) throw new Fallo(404, "codigo desconocido o ya usado");
-            if (DateTime.UtcNow >= k.caduca) throw new Fallo(410, "el codigo ha caducado; genera otro en la web");
+            if (!_codigos.TryGetValue(code!, out var k) || k.usado) throw new Fallo(404, "código desconocido o ya usado");
+            if (DateTime.UtcNow >= k.caduca) throw new Fallo(410, "el código ha caducado; genera otro en la web");
             k.usado = true;
             var d = new Dispositivo
             {

@@ -19,6 +19,8 @@ static class Entorno
         var dir = Path.Combine(Path.GetTempPath(), "norviria-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
+        // Sin bucle de mensajes en las pruebas: los await del agente no vuelven al hilo de WinForms.
+        System.Windows.Forms.WindowsFormsSynchronizationContext.AutoInstall = false;
     }
 
     /// <summary>Escribe los datos de WMI de la prueba y apunta WMI_DATA a ellos.</summary>
