@@ -1,15 +1,19 @@
+using System.Diagnostics;
 using System.Text.Json;
 
 namespace NorviRia;
 
 /// <summary>
 /// El agente en la bandeja del sistema: pide el consentimiento, vincula el PC con la cuenta
-/// del jugador y ofrece el menu del clic derecho.
+/// del jugador, mantiene la sesion de monitorizacion con el backend (un reporte al momento y
+/// luego cada minuto, latidos entre medias) y ofrece el menu del clic derecho.
 /// </summary>
 public class TrayContext : ApplicationContext
 {
     /// <summary>Version del texto de consentimiento que acepta el jugador.</summary>
     private const string VersionConsentimiento = "1";
+    /// <summary>Un latido cada 15 s; cada cuarto tic es un reporte (60 s).</summary>
+    private const int SegundosLatido = 15, LatidosPorReporte = 4;
 
     private readonly NotifyIcon _icono;
     private readonly ContextMenuStrip _menu = new();
@@ -19,13 +23,20 @@ public class TrayContext : ApplicationContext
     private ApiClient _api;
     /// <summary>Recoleccion ampliada (procesos y red local): apagada hasta que una sesion diga otra cosa.</summary>
     private bool _torneoActivo;
+    private readonly DateTime _inicio = DateTime.UtcNow;
+    private readonly System.Windows.Forms.Timer _reloj = new() { Interval = SegundosLatido * 1000 };
+    private int _tics;
+    private bool _ocupado;
+    /// <summary>Sesion abierta y el nonce que toca enviar; null sin sesion.</summary>
+    private SessionStartResponse? _sesion;
+    private string _nonce = "";
 
     public TrayContext()
     {
         _api = new ApiClient(_cfg.api_base, Storage.LoadToken(), _cfg.gzip_requests);
         _vincular = _menu.Items.Add("Vincular este PC…", null, async (_, _) => await Emparejar());
         _menu.Items.Add("Ver datos recolectados", null, async (_, _) => await VerDatos());
-        _menu.Items.Add("Salir", null, (_, _) => Salir());
+        _menu.Items.Add("Salir", null, async (_, _) => await Salir());
         _icono = new NotifyIcon
         {
             Icon = Brand.Bandeja,
@@ -35,6 +46,7 @@ public class TrayContext : ApplicationContext
         };
         RefrescarMenu();
         Log.Info("Bandeja: icono creado");
+        _reloj.Tick += async (_, _) => await Tic();
 
         // El arranque corre ya dentro del bucle de mensajes, para que "No" pueda cerrar el agente.
         var arranque = new System.Windows.Forms.Timer { Interval = 1 };
@@ -44,8 +56,89 @@ public class TrayContext : ApplicationContext
 
     private async Task Arrancar()
     {
-        if (!PedirConsentimiento()) { Salir(); return; }
+        if (!PedirConsentimiento()) { await Salir(); return; }
         if (Storage.LoadToken() == null) await Emparejar();
+        else await Monitorizar();
+    }
+
+    /// <summary>Con PC vinculado y consentimiento: un reporte ya y el reloj en marcha.</summary>
+    private async Task Monitorizar()
+    {
+        if (!_cfg.consent || Storage.LoadToken() == null) return;
+        _reloj.Start();
+        await Ciclo();
+    }
+
+    private async Task Tic()
+    {
+        if (_ocupado) return;
+        _ocupado = true;
+        try
+        {
+            if (++_tics % LatidosPorReporte == 0) await Ciclo();
+            else if (_sesion != null) await Latido();
+        }
+        finally { _ocupado = false; }
+    }
+
+    /// <summary>Un reporte: abre sesion si no la hay, recoge, mide y envia con el nonce de la cadena.</summary>
+    internal async Task Ciclo()
+    {
+        try
+        {
+            if (_sesion == null)
+            {
+                _sesion = await _api.SessionStart(null, null);
+                _nonce = _sesion.nonce;
+                _torneoActivo = _sesion.tournament_id != null || _cfg.tournament_test_mode;
+                Log.Info($"Sesion {_sesion.session_id} abierta: torneo={_sesion.tournament_id?.ToString() ?? "ninguno"} ampliada={_torneoActivo}");
+            }
+            var sesion = _sesion;
+            bool torneo = _torneoActivo;
+            using var yo = Process.GetCurrentProcess();
+            var cpu = yo.TotalProcessorTime;
+            var reloj = Stopwatch.StartNew();
+            var snap = await Task.Run(() => _collector.Build(_cfg, torneo));
+            reloj.Stop();
+            yo.Refresh();
+            snap.identity.tournament_id = sesion.tournament_id;
+            Perf.Registrar(new PerfSample
+            {
+                at = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+                collect_ms = (int)reloj.ElapsedMilliseconds,
+                cpu_ms = (int)(yo.TotalProcessorTime - cpu).TotalMilliseconds,
+                ram_mb = yo.WorkingSet64 / (1024 * 1024),
+                payload_kb = _api.UltimoEnvioKb,
+                interval_s = SegundosLatido * LatidosPorReporte,
+            });
+            snap.perf = Perf.Ultimas();
+            var r = await _api.Report(sesion.session_id, _nonce, snap);
+            _nonce = r.next_nonce;
+        }
+        catch (Exception e) { Fallo(e); }
+    }
+
+    private async Task Latido()
+    {
+        try { await _api.Heartbeat(_sesion!.session_id, Collector.GameRunningRapido(), (int)(DateTime.UtcNow - _inicio).TotalSeconds); }
+        catch (ApiException e) when (e.StatusCode == 401) { Fallo(e); }
+        catch { /* ApiClient ya lo registro */ }
+    }
+
+    /// <summary>Un 401 es un token que ya no vale: el PC vuelve a quedar sin vincular. Cualquier
+    /// otro fallo (ya registrado por ApiClient) rompe la cadena de nonces: el siguiente ciclo abre
+    /// otra sesion.</summary>
+    private void Fallo(Exception e)
+    {
+        _sesion = null;
+        if (e is ApiException { StatusCode: 401 })
+        {
+            Log.Warn("El servidor ya no acepta el token de este PC: queda sin vincular");
+            Storage.ClearToken();
+            _reloj.Stop();
+            RefrescarMenu();
+        }
+        else if (e is not ApiException) Log.Error("Ciclo de reporte fallo: " + e.Message);
     }
 
     /// <summary>"Vincular este PC…" solo mientras no hay token.</summary>
@@ -91,8 +184,8 @@ public class TrayContext : ApplicationContext
             {
                 var perfil = await Vincular(codigo);
                 var foto = await DescargarFoto(perfil?.avatar_url);
-                using var w = new WelcomeForm(perfil!, foto!);
-                w.ShowDialog();
+                using (var w = new WelcomeForm(perfil!, foto!)) w.ShowDialog();
+                await Monitorizar();
             }
             catch (ApiException e)
             {
@@ -156,10 +249,21 @@ public class TrayContext : ApplicationContext
         f.ShowDialog();
     }
 
-    /// <summary>Salir es legitimo y queda registrado.</summary>
-    private void Salir()
+    /// <summary>Salir es legitimo y queda registrado: cierra la sesion abierta con su motivo.</summary>
+    internal async Task Salir()
     {
+        _reloj.Stop();
         Log.Info("El jugador cerro el agente desde la bandeja");
+        if (_sesion != null)
+        {
+            try
+            {
+                await _api.SessionEnd(_sesion.session_id, "El jugador cerró el agente desde la bandeja");
+                Log.Info($"Sesion {_sesion.session_id} cerrada en el servidor");
+            }
+            catch { /* ApiClient ya lo registro */ }
+            _sesion = null;
+        }
         _icono.Visible = false;
         _icono.Dispose();
         ExitThread();
