@@ -30,12 +30,15 @@ public class TrayContext : ApplicationContext
     /// <summary>Sesion abierta y el nonce que toca enviar; null sin sesion.</summary>
     private SessionStartResponse? _sesion;
     private string _nonce = "";
+    /// <summary>Se cancela al salir: corta una descarga de actualizacion en curso.</summary>
+    private readonly CancellationTokenSource _cierre = new();
 
     public TrayContext()
     {
         _api = new ApiClient(_cfg.api_base, Storage.LoadToken(), _cfg.gzip_requests);
         _vincular = _menu.Items.Add("Vincular este PC…", null, async (_, _) => await Emparejar());
         _menu.Items.Add("Ver datos recolectados", null, async (_, _) => await VerDatos());
+        _menu.Items.Add("Buscar actualizaciones", null, async (_, _) => await BuscarActualizacion(alArrancar: false));
         _menu.Items.Add("Salir", null, async (_, _) => await Salir());
         _icono = new NotifyIcon
         {
@@ -56,7 +59,8 @@ public class TrayContext : ApplicationContext
 
     private async Task Arrancar()
     {
-        if (!PedirConsentimiento()) { await Salir(); return; }
+        if (!PedirConsentimiento()) { await Salir("El jugador no dio su consentimiento"); return; }
+        if (await BuscarActualizacion(alArrancar: true)) return;
         if (Storage.LoadToken() == null) await Emparejar();
         else await Monitorizar();
     }
@@ -168,6 +172,46 @@ public class TrayContext : ApplicationContext
         return true;
     }
 
+    /// <summary>Cruza la version con el manifiesto del backend. Obligatoria al arrancar: se
+    /// actualiza sin preguntar; si solo hay una nueva, se pregunta. true si el agente se cierra
+    /// para instalarla.</summary>
+    private async Task<bool> BuscarActualizacion(bool alArrancar)
+    {
+        VersionResponse v;
+        try { v = await _api.GetVersion(); }
+        catch (Exception e)
+        {
+            Log.Warn("No se pudo consultar la version publicada: " + e.Message);
+            if (!alArrancar)
+                MessageBox.Show("No se pudo consultar si hay una versión nueva:\n\n" + e.Message,
+                    "NorviRia — Actualizaciones", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            return false;
+        }
+        if (!Updater.Obligatoria(v))
+        {
+            if (!Updater.HayNueva(v))
+            {
+                Log.Info($"Actualizacion: {Collector.AgentVersion} esta al dia (publicada {v.latest})");
+                if (!alArrancar)
+                    MessageBox.Show($"NorviRia {Collector.AgentVersion} está al día: no hay ninguna versión más nueva.",
+                        "NorviRia — Actualizaciones", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return false;
+            }
+            var r = MessageBox.Show($"Hay una versión nueva de NorviRia: {v.latest} (tienes {Collector.AgentVersion}).\n\n" +
+                (string.IsNullOrWhiteSpace(v.notes) ? "" : v.notes + "\n\n") + "¿Quieres instalarla ahora?",
+                "NorviRia — Actualizaciones", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+            if (r != DialogResult.Yes) return false;
+        }
+        else Log.Info($"Actualizacion obligatoria: {Collector.AgentVersion} esta por debajo de la minima {v.min_version}");
+
+        using var f = new UpdateForm(v, _cierre.Token);
+        f.ShowDialog();
+        if (f.Ok) { await Salir("El agente se cierra para instalar la versión " + v.latest); return true; }
+        if (!f.Cancelado)
+            MessageBox.Show(f.Motivo, "NorviRia — Actualización no instalada", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        return false;
+    }
+
     /// <summary>PairingForm hasta que el codigo se acepta o el jugador cancela.</summary>
     private async Task Emparejar()
     {
@@ -250,15 +294,16 @@ public class TrayContext : ApplicationContext
     }
 
     /// <summary>Salir es legitimo y queda registrado: cierra la sesion abierta con su motivo.</summary>
-    internal async Task Salir()
+    internal async Task Salir(string motivo = "El jugador cerró el agente desde la bandeja")
     {
         _reloj.Stop();
-        Log.Info("El jugador cerro el agente desde la bandeja");
+        _cierre.Cancel();
+        Log.Info("Cierre del agente: " + motivo);
         if (_sesion != null)
         {
             try
             {
-                await _api.SessionEnd(_sesion.session_id, "El jugador cerró el agente desde la bandeja");
+                await _api.SessionEnd(_sesion.session_id, motivo);
                 Log.Info($"Sesion {_sesion.session_id} cerrada en el servidor");
             }
             catch { /* ApiClient ya lo registro */ }

@@ -1,4 +1,3 @@
-using System.Net;
 using Xunit;
 
 namespace NorviRia.Tests;
@@ -21,29 +20,78 @@ public class UpdaterTests
         Assert.False(Updater.Obligatoria(new VersionResponse { latest = "9.0.0" }));
     }
 
+    /// <summary>El stand-in anuncia 9.9.1 con un fichero como instalador; el manifiesto es el que publica.</summary>
+    static async Task<(Backend, VersionResponse)> Publicado(string instalador)
+    {
+        var b = new Backend(new Stubs.Opciones { Ultima = "9.9.1", Instalador = instalador });
+        return (b, await new ApiClient(b.Base, null).GetVersion());
+    }
+
+    static string Descargado => Path.Combine(Path.GetTempPath(), "NorviRia-Setup-9.9.1.exe");
+
+    [Fact]
+    public async Task DescargarYLanzar_ejecuta_el_instalador_cuya_huella_coincide()
+    {
+        var marca = Path.Combine(Path.GetTempPath(), "marca-" + Guid.NewGuid().ToString("N"));
+        Environment.SetEnvironmentVariable("NORVIRIA_MARCA", marca);
+        var (b, v) = await Publicado(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Marca.exe"));
+        using (b)
+        {
+            var r = await Updater.DescargarYLanzar(v, null, null, CancellationToken.None);
+
+            Assert.True(r.Ok, r.Motivo);
+            for (int i = 0; i < 100 && !File.Exists(marca); i++) await Task.Delay(100);
+            Assert.StartsWith("instalado", File.ReadAllText(marca));
+        }
+    }
+
     [Fact]
     public async Task DescargarYLanzar_rechaza_y_borra_un_fichero_cuya_huella_no_coincide()
     {
-        int puerto = Entorno.PuertoLibre();
-        using var http = new HttpListener();
-        http.Prefixes.Add($"http://127.0.0.1:{puerto}/");
-        http.Start();
-        var servir = Task.Run(async () =>
+        var (b, v) = await Publicado(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Marca.exe"));
+        using (b)
         {
-            var ctx = await http.GetContextAsync();
-            var datos = new byte[] { 1, 2, 3, 4 };
-            ctx.Response.ContentLength64 = datos.Length;
-            ctx.Response.OutputStream.Write(datos, 0, datos.Length);
-            ctx.Response.Close();
-        });
-        var v = new VersionResponse { latest = "9.9.1", url = $"http://127.0.0.1:{puerto}/setup.exe", sha256 = new string('a', 64) };
+            v.sha256 = new string('a', 64);
+            var r = await Updater.DescargarYLanzar(v, null, null, CancellationToken.None);
 
-        var r = await Updater.DescargarYLanzar(v, null, null, CancellationToken.None);
-        await servir;
+            Assert.False(r.Ok);
+            Assert.False(r.Cancelado);
+            Assert.Contains("no coincide", r.Motivo);
+            Assert.False(File.Exists(Descargado));
+        }
+    }
 
-        Assert.False(r.Ok);
-        Assert.False(r.Cancelado);
-        Assert.Contains("no coincide", r.Motivo);
-        Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "NorviRia-Setup-9.9.1.exe")));
+    [Fact]
+    public async Task DescargarYLanzar_sin_url_o_sin_huella_no_descarga_nada()
+    {
+        foreach (var v in new[] { new VersionResponse { latest = "9.9.1", sha256 = "ab" }, new VersionResponse { latest = "9.9.1", url = "http://127.0.0.1:1/x.exe" } })
+        {
+            var r = await Updater.DescargarYLanzar(v, null, null, CancellationToken.None);
+            Assert.False(r.Ok);
+            Assert.False(r.Cancelado);
+            Assert.Contains("dirección de descarga o su huella", r.Motivo);
+        }
+    }
+
+    sealed class CancelarAlPrimerBloque : IProgress<(long, long?)>
+    {
+        public readonly CancellationTokenSource Cts = new();
+        public void Report((long, long?) p) { if (p.Item1 > 0) Cts.Cancel(); }
+    }
+
+    [Fact]
+    public async Task Una_descarga_cancelada_no_deja_fichero()
+    {
+        var grande = Path.GetTempFileName();
+        File.WriteAllBytes(grande, new byte[4 * 1024 * 1024]);
+        var (b, v) = await Publicado(grande);
+        using (b)
+        {
+            var p = new CancelarAlPrimerBloque();
+            var r = await Updater.DescargarYLanzar(v, p, null, p.Cts.Token);
+
+            Assert.True(r.Cancelado);
+            Assert.False(File.Exists(Descargado));
+        }
     }
 }
