@@ -548,3 +548,97 @@ public class UpdateForm : Form
 		base.Dispose(disposing);
 	}
 }
+
+/// <summary>
+/// Panel del agente: estado de la vinculacion y de la sesion, ultimo reporte y las ultimas
+/// lineas del log en memoria.
+/// </summary>
+public class DashboardForm : Form
+{
+	public DashboardForm(EstadoAgente estado)
+	{
+		float s   = UiTheme.Escala();
+		int pad   = (int)(17 * s);
+		int ancho = (int)(640 * s);
+
+		Text          = "NorviRia — Panel";
+		AutoScaleMode = AutoScaleMode.None;
+		ClientSize    = new Size(ancho, (int)(560 * s));
+		StartPosition = FormStartPosition.CenterScreen;
+		MinimumSize   = new Size((int)(480 * s), (int)(400 * s));
+		BackColor     = UiTheme.Body;
+		Icon          = Brand.Ventana;
+
+		var header = UiTheme.Header("NorviRia", "Versión " + Collector.AgentVersion, s);
+		// El logo, cuando carga, a la derecha de la cabecera.
+		if (Brand.Marca != null)
+		{
+			int tam = (int)(48 * s);
+			header.Controls.Add(new PictureBox
+			{
+				Image = Brand.Marca, SizeMode = PictureBoxSizeMode.Zoom, Size = new Size(tam, tam),
+				Location = new Point(ancho - tam - pad, (header.Height - tam) / 2),
+				BackColor = Color.Transparent,
+			});
+		}
+
+		string quien = estado.Perfil?.username ?? estado.Perfil?.gamertag ?? "cuenta sin perfil";
+		string reporte = estado.UltimoError != null ? "Último error: " + estado.UltimoError
+			: estado.UltimoReporte is { } t ? $"Último reporte: {t:HH:mm:ss} · nivel {estado.UltimoTier ?? "sin calificar"}"
+			: "Todavía no se ha enviado ningún reporte.";
+
+		var top = new FlowLayoutPanel
+		{
+			Dock = DockStyle.Top, FlowDirection = FlowDirection.TopDown, WrapContents = false,
+			AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, BackColor = UiTheme.Body,
+			Padding = new Padding(pad, (int)(12 * s), pad, (int)(8 * s)),
+		};
+		foreach (var (texto, fuente, color) in new[]
+		{
+			(estado.Vinculado ? "Vinculado a " + quien : "Este PC no está vinculado", UiTheme.H2, estado.Vinculado ? UiTheme.Good : UiTheme.Warn),
+			(estado.SesionId is { } id ? $"Sesión {id} · " + (estado.TorneoActivo ? "torneo activo" : "fuera de torneo") : "Sin sesión abierta", UiTheme.Regular, UiTheme.Text),
+			(reporte, UiTheme.Regular, estado.UltimoError != null ? UiTheme.Warn : UiTheme.TextMuted),
+		})
+		{
+			top.Controls.Add(new Label
+			{
+				Text = texto, Font = fuente, ForeColor = color, AutoSize = true,
+				MaximumSize = new Size(ancho - pad * 2, 0), Margin = new Padding(0, 0, 0, (int)(4 * s)),
+			});
+		}
+
+		// Las lineas mas nuevas al final, con el cursor alli para verlas al abrir.
+		var log = new TextBox
+		{
+			Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false,
+			Dock = DockStyle.Fill, Font = UiTheme.Mono, BackColor = Color.FromArgb(250, 251, 252),
+			ForeColor = UiTheme.Text, BorderStyle = BorderStyle.FixedSingle,
+			Text = string.Join(Environment.NewLine, Log.Ultimas()),
+		};
+		log.SelectionStart = log.Text.Length;
+		var cuerpo = new Panel { Dock = DockStyle.Fill, BackColor = UiTheme.Body, Padding = new Padding(pad, 0, pad, (int)(10 * s)) };
+		cuerpo.Controls.Add(log);
+
+		var cerrar = UiTheme.Primary("Cerrar", DialogResult.OK, s);
+		cerrar.Click += (_, _) => Close();
+		var footer = UiTheme.Footer(s, cerrar);
+		footer.Controls.Add(new Label
+		{
+			Text = Brand.Desarrollo, Font = UiTheme.Small, ForeColor = UiTheme.TextMuted, AutoSize = true,
+			Margin = new Padding(0, (int)(10 * s), (int)(16 * s), 0),
+		});
+
+		Controls.Add(cuerpo);
+		Controls.Add(top);
+		Controls.Add(footer);
+		Controls.Add(header);
+		AcceptButton = cerrar;
+		CancelButton = cerrar;
+	}
+
+	protected override void OnShown(EventArgs e)
+	{
+		base.OnShown(e);
+		ActiveControl = null;
+	}
+}

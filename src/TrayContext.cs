@@ -3,6 +3,10 @@ using System.Text.Json;
 
 namespace NorviRia;
 
+/// <summary>Lo que el panel ensena del estado del agente.</summary>
+public sealed record EstadoAgente(bool Vinculado, PerfilJugador? Perfil, int? SesionId, bool TorneoActivo,
+    DateTime? UltimoReporte, string? UltimoTier, string? UltimoError);
+
 /// <summary>
 /// El agente en la bandeja del sistema: pide el consentimiento, vincula el PC con la cuenta
 /// del jugador, mantiene la sesion de monitorizacion con el backend (un reporte al momento y
@@ -32,10 +36,14 @@ public class TrayContext : ApplicationContext
     private string _nonce = "";
     /// <summary>Se cancela al salir: corta una descarga de actualizacion en curso.</summary>
     private readonly CancellationTokenSource _cierre = new();
+    private DateTime? _ultimoReporte;
+    private string? _ultimoTier, _ultimoError;
+    private DashboardForm? _panel;
 
     public TrayContext()
     {
         _api = new ApiClient(_cfg.api_base, Storage.LoadToken(), _cfg.gzip_requests);
+        _menu.Items.Add("Abrir panel", null, (_, _) => AbrirPanel());
         _vincular = _menu.Items.Add("Vincular este PC…", null, async (_, _) => await Emparejar());
         _menu.Items.Add("Ver datos recolectados", null, async (_, _) => await VerDatos());
         _menu.Items.Add("Buscar actualizaciones", null, async (_, _) => await BuscarActualizacion(alArrancar: false));
@@ -47,6 +55,7 @@ public class TrayContext : ApplicationContext
             ContextMenuStrip = _menu,
             Visible = true,
         };
+        _icono.DoubleClick += (_, _) => AbrirPanel();
         RefrescarMenu();
         Log.Info("Bandeja: icono creado");
         _reloj.Tick += async (_, _) => await Tic();
@@ -118,6 +127,7 @@ public class TrayContext : ApplicationContext
             snap.perf = Perf.Ultimas();
             var r = await _api.Report(sesion.session_id, _nonce, snap);
             _nonce = r.next_nonce;
+            (_ultimoReporte, _ultimoTier, _ultimoError) = (DateTime.Now, r.tier, null);
         }
         catch (Exception e) { Fallo(e); }
     }
@@ -135,6 +145,7 @@ public class TrayContext : ApplicationContext
     private void Fallo(Exception e)
     {
         _sesion = null;
+        _ultimoError = $"{DateTime.Now:HH:mm:ss} {e.Message}";
         if (e is ApiException { StatusCode: 401 })
         {
             Log.Warn("El servidor ya no acepta el token de este PC: queda sin vincular");
@@ -282,6 +293,17 @@ public class TrayContext : ApplicationContext
             return new Bitmap(img);
         }
         catch (Exception e) { Log.Warn("Foto de perfil no disponible: " + e.Message); return null; }
+    }
+
+    internal EstadoAgente Estado => new(Storage.LoadToken() != null, _cfg.profile, _sesion?.session_id,
+        _sesion != null && _torneoActivo, _ultimoReporte, _ultimoTier, _ultimoError);
+
+    /// <summary>Un solo panel: si ya esta abierto, se trae al frente.</summary>
+    private void AbrirPanel()
+    {
+        if (_panel is { IsDisposed: false }) { _panel.Activate(); return; }
+        _panel = new DashboardForm(Estado);
+        _panel.Show();
     }
 
     /// <summary>Recoge un snapshot como lo haria un reporte y se lo ensena al jugador.</summary>

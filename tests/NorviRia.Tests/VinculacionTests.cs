@@ -44,3 +44,19 @@ public class VinculacionTests
 
     static IEnumerable<Control> Todos(Control c) => c.Controls.Cast<Control>().SelectMany(h => Todos(h).Prepend(h));
 }
+
+public class PanelTests
+{
+    [Fact]
+    public void El_panel_muestra_las_lineas_del_log_con_la_mas_nueva_al_final()
+    {
+        Log.Info("linea-panel-1");
+        Log.Warn("linea-panel-2");
+
+        using var f = new DashboardForm(new EstadoAgente(true, new PerfilJugador { username = "ana" }, 4, true, DateTime.Now, null, null));
+
+        var lineas = f.Controls.Cast<Control>().SelectMany(c => c.Controls.OfType<TextBox>()).Single().Lines;
+        Assert.Equal(Log.Ultimas(), lineas);
+        Assert.EndsWith("[WARN] linea-panel-2", lineas[^1]);
+    }
+}
