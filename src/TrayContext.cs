@@ -145,6 +145,7 @@ public class TrayContext : ApplicationContext
     private void Fallo(Exception e)
     {
         _sesion = null;
+        _torneoActivo = false;
         _ultimoError = $"{DateTime.Now:HH:mm:ss} {e.Message}";
         if (e is ApiException { StatusCode: 401 })
         {
@@ -311,6 +312,7 @@ public class TrayContext : ApplicationContext
     {
         bool torneo = _torneoActivo;
         var snap = await Task.Run(() => _collector.Build(_cfg, torneo));
+        snap.identity.tournament_id = _sesion?.tournament_id;
         using var f = new SnapshotForm(snap, torneo);
         f.ShowDialog();
     }
