@@ -101,14 +101,15 @@ public sealed class Servidor : IDisposable
         var req = ctx.Request;
         var path = req.Url.AbsolutePath;
         int estado = 200;
-        object? respuesta;
-        string nota = "";
+        object? respuesta = null;
+        byte[]? fichero = null;
+        string tipo = "application/json", nota = "";
         try
         {
-            if (req.HttpMethod == "GET" && path == "/avatar.png") { Enviar(ctx, Recurso("avatar.png"), "image/png"); return; }
-            if (req.HttpMethod == "GET" && _o.Instalador != null && path == "/download/" + Path.GetFileName(_o.Instalador))
-            { Enviar(ctx, File.ReadAllBytes(_o.Instalador), "application/octet-stream"); return; }
-            if (req.HttpMethod == "GET" && path == "/api/verify/version") respuesta = Version();
+            if (req.HttpMethod == "GET" && path == "/avatar.png") (fichero, tipo) = (Recurso("avatar.png"), "image/png");
+            else if (req.HttpMethod == "GET" && _o.Instalador != null && path == "/download/" + Path.GetFileName(_o.Instalador))
+                (fichero, tipo) = (File.ReadAllBytes(_o.Instalador), "application/octet-stream");
+            else if (req.HttpMethod == "GET" && path == "/api/verify/version") respuesta = Version();
             else if (req.HttpMethod != "POST") throw new Fallo(404, "no existe " + path);
             else
             {
@@ -131,12 +132,7 @@ public sealed class Servidor : IDisposable
         catch (Exception e) { estado = 500; respuesta = new { detail = e.GetType().Name + ": " + e.Message }; }
         Console.WriteLine($"{req.HttpMethod} {path} {estado}{nota}");
         ctx.Response.StatusCode = estado;
-        Enviar(ctx, Encoding.UTF8.GetBytes(JsonSerializer.Serialize(respuesta)), "application/json");
-    }
-
-    static void Enviar(HttpListenerContext ctx, byte[] datos, string tipo)
-    {
-        if (tipo != "application/json") Console.WriteLine($"{ctx.Request.HttpMethod} {ctx.Request.Url.AbsolutePath} 200");
+        var datos = fichero ?? Encoding.UTF8.GetBytes(JsonSerializer.Serialize(respuesta));
         ctx.Response.ContentType = tipo;
         ctx.Response.ContentLength64 = datos.Length;
         ctx.Response.OutputStream.Write(datos, 0, datos.Length);
@@ -164,8 +160,10 @@ public sealed class Servidor : IDisposable
     {
         var b = new byte[bytes];
         using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(b);
-        return BitConverter.ToString(b).Replace("-", "").ToLowerInvariant();
+        return Hex(b);
     }
+
+    static string Hex(byte[] b) => BitConverter.ToString(b).Replace("-", "").ToLowerInvariant();
 
     static string? Texto(JsonElement e, string prop)
         => e.TryGetProperty(prop, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
@@ -281,7 +279,7 @@ public sealed class Servidor : IDisposable
         {
             using var sh = SHA256.Create();
             using var f = File.OpenRead(_o.Instalador);
-            sha = BitConverter.ToString(sh.ComputeHash(f)).Replace("-", "").ToLowerInvariant();
+            sha = Hex(sh.ComputeHash(f));
             url = Base + "/download/" + Path.GetFileName(_o.Instalador);
         }
         return new { latest = _o.Ultima, min_version = _o.Minima, url, sha256 = sha, notes = "NorviRia " + _o.Ultima };
