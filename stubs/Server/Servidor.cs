@@ -132,11 +132,12 @@ public sealed class Servidor : IDisposable
         catch (Exception e) { estado = 500; respuesta = new { detail = e.GetType().Name + ": " + e.Message }; }
         Console.WriteLine($"{req.HttpMethod} {path} {estado}{nota}");
         ctx.Response.StatusCode = estado;
+        ctx.Response.KeepAlive = false;
         var datos = fichero ?? Encoding.UTF8.GetBytes(JsonSerializer.Serialize(respuesta));
         ctx.Response.ContentType = tipo;
         ctx.Response.ContentLength64 = datos.Length;
-        ctx.Response.OutputStream.Write(datos, 0, datos.Length);
-        ctx.Response.Close();
+        try { ctx.Response.OutputStream.Write(datos, 0, datos.Length); ctx.Response.Close(); }
+        catch (Exception e) { Console.WriteLine($"{req.HttpMethod} {path}: no se pudo escribir la respuesta ({e.Message})"); }
     }
 
     static string LeerCuerpo(HttpListenerRequest req)
