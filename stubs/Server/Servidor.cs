@@ -157,12 +157,14 @@ public sealed class Servidor : IDisposable
         return ms.ToArray();
     }
 
-    static string Aleatorio(int bytes)
+    static byte[] AlAzar(int bytes)
     {
         var b = new byte[bytes];
         using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(b);
-        return Hex(b);
+        return b;
     }
+
+    static string Aleatorio(int bytes) => Hex(AlAzar(bytes));
 
     static string Hex(byte[] b) => BitConverter.ToString(b).Replace("-", "").ToLowerInvariant();
 
@@ -186,9 +188,7 @@ public sealed class Servidor : IDisposable
     /// <summary>Lo que hace el boton "Vincular mi PC" de la web.</summary>
     object CrearCodigo(JsonElement c)
     {
-        var bytes = new byte[LargoCodigo];
-        using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(bytes);
-        var code = new string(bytes.Select(b => Alfabeto[b % Alfabeto.Length]).ToArray());
+        var code = new string(AlAzar(LargoCodigo).Select(b => Alfabeto[b % Alfabeto.Length]).ToArray());
         var caduca = DateTime.UtcNow + VidaCodigo;
         lock (_gate)
             _codigos[code] = new Codigo { username = Texto(c, "username") ?? "", gamertag = Texto(c, "gamertag") ?? "", caduca = caduca };
