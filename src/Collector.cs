@@ -232,10 +232,9 @@ namespace NorviRia
                 foreach (var p in Process.GetProcesses())
                 {
                     var n = p.ProcessName.ToLowerInvariant();
-                    // Any process whose lowercase name contains one of the GameProcs entries
-                    // counts as the game. The first one found is returned, with its original
-                    // casing.
-                    if (GameProcs.Any(g => n == g || n.Contains(g)))
+                    // A process whose lowercase name equals one of the GameProcs entries counts
+                    // as the game. The first one found is returned, with its original casing.
+                    if (GameProcs.Any(g => n == g))
                         return (true, p.ProcessName);
                 }
             }

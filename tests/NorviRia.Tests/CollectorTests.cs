@@ -124,4 +124,21 @@ public class CollectorTests
         Assert.Equal("inst-1", s.identity.install_id);
         Assert.Equal(64, s.identity.machine_fp!.Length);
     }
+
+    [Fact]
+    public void El_juego_se_reconoce_por_el_nombre_exacto_de_su_proceso_no_por_parte_de_otro()
+    {
+        Assert.Equal(((bool?)false, (string?)null), JuegoCon("code"));
+        Assert.Equal(((bool?)true, (string?)"cod"), JuegoCon("cod"));
+    }
+
+    /// <summary>Lo que el snapshot dice del juego con un proceso llamado asi en marcha (una copia de sleep).</summary>
+    static (bool?, string?) JuegoCon(string proceso)
+    {
+        var exe = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName, proceso);
+        File.Copy("/bin/sleep", exe);
+        using var p = System.Diagnostics.Process.Start(exe, "60");
+        try { Thread.Sleep(300); var s = Build(new { }); return (s.identity.game_running, s.identity.game_process); }
+        finally { p.Kill(); }
+    }
 }
