@@ -479,6 +479,9 @@ public class UpdateForm : Form
 		Controls.Add(footer);
 		Controls.Add(header);
 		CancelButton = cancelar;
+		// Setting CancelButton gives the button DialogResult.Cancel. With None, Cancel and Escape
+		// only cancel the download, and the form closes once the results are set.
+		cancelar.DialogResult = DialogResult.None;
 
 		// The height is not capped to the screen here, unlike the other forms. The content is only
 		// a label, a bar and a label.

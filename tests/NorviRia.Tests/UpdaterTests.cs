@@ -73,6 +73,32 @@ public class UpdaterTests
         }
     }
 
+    [Fact]
+    public void Cancelar_en_la_ventana_espera_a_que_pare_la_descarga_y_la_da_por_cancelada()
+    {
+        var colgado = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        colgado.Start();
+        var v = new VersionResponse { latest = "9.9.1", sha256 = "ab",
+            url = $"http://127.0.0.1:{((System.Net.IPEndPoint)colgado.LocalEndpoint).Port}/x.exe" };
+        UpdateForm? f = null;
+        var hilo = new Thread(() =>
+        {
+            f = new UpdateForm(v, CancellationToken.None);
+            SynchronizationContext.SetSynchronizationContext(new PorLaVentana(f));
+            var t = new System.Windows.Forms.Timer { Interval = 500 };
+            // Lo mismo que hace Escape: pulsar el boton de cancelar de la ventana.
+            t.Tick += (_, _) => { t.Stop(); f.CancelButton.PerformClick(); };
+            t.Start();
+            f.ShowDialog();
+        });
+        hilo.SetApartmentState(ApartmentState.STA);
+        hilo.Start();
+
+        Assert.True(hilo.Join(30000));
+        Assert.True(f!.Cancelado);
+        colgado.Stop();
+    }
+
     sealed class CancelarAlPrimerBloque : IProgress<(long, long?)>
     {
         public readonly CancellationTokenSource Cts = new();
@@ -93,5 +119,12 @@ public class UpdaterTests
             Assert.True(r.Cancelado);
             Assert.False(File.Exists(Descargado));
         }
+    }
+
+    /// <summary>Los await de la ventana vuelven a su hilo, como con el contexto de WinForms del programa
+    /// (el de Mono ya quedo atado al hilo que inicio las pruebas).</summary>
+    sealed class PorLaVentana(System.Windows.Forms.Control ventana) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? estado) => ventana.BeginInvoke(d, estado);
     }
 }
