@@ -183,15 +183,15 @@ internal static class Signing
             cbStruct = (uint)Marshal.SizeOf<WINTRUST_FILE_INFO>(),
             pcwszFilePath = path,
         };
-        // The unmanaged copy holds a marshalled string pointer for the path, but it is freed with
-        // FreeHGlobal alone, without DestroyStructure.
+        // The unmanaged copy holds a marshalled string pointer for the path, which DestroyStructure
+        // frees before the block itself.
         nint pFi = Marshal.AllocHGlobal((int)fi.cbStruct);
         try
         {
             Marshal.StructureToPtr(fi, pFi, fDeleteOld: false);
             return EjecutarWinVerifyTrust(WTD_CHOICE_FILE, pFi);
         }
-        finally { Marshal.FreeHGlobal(pFi); }
+        finally { Marshal.DestroyStructure<WINTRUST_FILE_INFO>(pFi); Marshal.FreeHGlobal(pFi); }
     }
 
     private static Result VerificarPorCatalogo(string path)
@@ -261,7 +261,7 @@ internal static class Signing
         {
             // Release order matters: the catalog context is released before the admin context it
             // belongs to.
-            if (pInfo != IntPtr.Zero) Marshal.FreeHGlobal(pInfo);
+            if (pInfo != IntPtr.Zero) { Marshal.DestroyStructure<WINTRUST_CATALOG_INFO>(pInfo); Marshal.FreeHGlobal(pInfo); }
             fs?.Dispose();
             if (pFileHash != IntPtr.Zero) Marshal.FreeHGlobal(pFileHash);
             if (hCatInfo != IntPtr.Zero && hAdmin != IntPtr.Zero)
