@@ -90,7 +90,7 @@ public class UpdaterTests
             t.Tick += (_, _) => { t.Stop(); f.CancelButton.PerformClick(); };
             t.Start();
             f.ShowDialog();
-        });
+        }) { IsBackground = true };
         hilo.SetApartmentState(ApartmentState.STA);
         hilo.Start();
 
