@@ -234,7 +234,7 @@ namespace NorviRia
                     var n = p.ProcessName.ToLowerInvariant();
                     // A process whose lowercase name equals one of the GameProcs entries counts
                     // as the game. The first one found is returned, with its original casing.
-                    if (GameProcs.Any(g => n == g))
+                    if (GameProcs.Contains(n))
                         return (true, p.ProcessName);
                 }
             }
