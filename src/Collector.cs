@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Management;
 using System.Net.NetworkInformation;
-using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Security.Cryptography;
 using Microsoft.Win32;
@@ -71,12 +70,6 @@ namespace NorviRia
             ("zoho-assist",   new[] { "zaservice", "za_access" }, new[] { "zohomeeting" }),
         };
 
-        /// <summary>
-        /// PistasVm is passed by ref so that every AnotarPistas call adds to the same list.
-        /// </summary>
-        [StructLayout(LayoutKind.Auto)]
-        private struct PistasVm { public List<(string id, string campo)> pistas; }
-
         // Tamaño máximo (bytes) de un fichero para hashearlo.
         private const long MaxHashBytes = 96L * 1024 * 1024;
 
@@ -84,14 +77,14 @@ namespace NorviRia
         /// lo que no ha cambiado.
         private static readonly Dictionary<string, string> HashCache = new(StringComparer.OrdinalIgnoreCase);
 
-        private static void AnotarPistas(string valor, string campo, ref PistasVm a)
+        private static void AnotarPistas(string valor, string campo, List<(string id, string campo)> pistas)
         {
             // Blank values add no hint.
             if (string.IsNullOrWhiteSpace(valor)) return;
             // One value can add hints for several vendors, one per vendor with a matching pattern.
             foreach (var (id, needles) in MarcadoresVm)
                 if (needles.Any(m => valor.Contains(m, StringComparison.OrdinalIgnoreCase)))
-                    a.pistas.Add((id, campo + "=" + valor));
+                    pistas.Add((id, campo + "=" + valor));
         }
 
         public Snapshot Build(AppConfig cfg, bool tournamentActive = false)
@@ -602,7 +595,7 @@ namespace NorviRia
 
         static VirtualMachine Vm(HardwareSpec hw)
         {
-            var a = new PistasVm { pistas = new List<(string, string)>() };
+            var pistas = new List<(string id, string campo)>();
             var vm = new VirtualMachine();
 
             try
@@ -618,14 +611,14 @@ namespace NorviRia
             }
             catch (Exception e) { Log.Warn("HypervisorPresent no disponible: " + e.Message); }
 
-            AnotarPistas(hw.board.system_manufacturer, "system_manufacturer", ref a);
-            AnotarPistas(hw.board.system_model, "system_model", ref a);
-            AnotarPistas(hw.board.manufacturer, "board_manufacturer", ref a);
-            AnotarPistas(hw.board.product, "board_product", ref a);
-            AnotarPistas(hw.board.bios_vendor, "bios_vendor", ref a);
-            AnotarPistas(hw.board.bios_version, "bios_version", ref a);
-            foreach (var d in hw.disks) AnotarPistas(d.model, "disk_model", ref a);
-            foreach (var g in hw.gpus) AnotarPistas(g.name, "gpu_name", ref a);
+            AnotarPistas(hw.board.system_manufacturer, "system_manufacturer", pistas);
+            AnotarPistas(hw.board.system_model, "system_model", pistas);
+            AnotarPistas(hw.board.manufacturer, "board_manufacturer", pistas);
+            AnotarPistas(hw.board.product, "board_product", pistas);
+            AnotarPistas(hw.board.bios_vendor, "bios_vendor", pistas);
+            AnotarPistas(hw.board.bios_version, "bios_version", pistas);
+            foreach (var d in hw.disks) AnotarPistas(d.model, "disk_model", pistas);
+            foreach (var g in hw.gpus) AnotarPistas(g.name, "gpu_name", pistas);
 
             try
             {
@@ -642,7 +635,7 @@ namespace NorviRia
                     var oui = Convert.ToHexString(b)[..6];
                     foreach (var (id, ouis) in OuisVm)
                         if (ouis.Any(o => o.Equals(oui, StringComparison.OrdinalIgnoreCase)))
-                            a.pistas.Add((id, "mac_oui=" + oui));
+                            pistas.Add((id, "mac_oui=" + oui));
                 }
             }
             catch (Exception e) { Log.Warn("Lectura de OUI para VM fallo: " + e.Message); }
@@ -655,7 +648,7 @@ namespace NorviRia
                     var nombre = Str(o["Name"]) ?? "";
                     foreach (var (id, svcs) in ServiciosVm)
                         if (svcs.Any(x => nombre.Equals(x, StringComparison.OrdinalIgnoreCase)))
-                            a.pistas.Add((id, "servicio_activo=" + nombre));
+                            pistas.Add((id, "servicio_activo=" + nombre));
                 }
             }
             catch (Exception e) { Log.Warn("WMI servicios para VM fallo: " + e.Message); }
@@ -664,11 +657,11 @@ namespace NorviRia
             // as a system model matches two vendors, it adds two hints but counts once as
             // evidence. So the verdict depends on how many distinct fields matched, not on how
             // many vendors did.
-            vm.evidence = a.pistas.Select(p => p.campo).Distinct().ToList();
+            vm.evidence = pistas.Select(p => p.campo).Distinct().ToList();
             // The vendor is the id with the most hints. GroupBy keeps the order in which ids first
             // appear and OrderByDescending is stable, so a tie goes to the id that was hinted
             // first: board and BIOS fields, then disks, GPUs, MAC OUIs and finally services.
-            vm.vendor = a.pistas.GroupBy(p => p.id).OrderByDescending(g => g.Count()).FirstOrDefault()?.Key;
+            vm.vendor = pistas.GroupBy(p => p.id).OrderByDescending(g => g.Count()).FirstOrDefault()?.Key;
             // With no evidence, the result is "fisico", or "fisico_con_hipervisor" only when
             // HypervisorPresent is exactly true (null counts as false). One distinct piece of
             // evidence gives "probable_vm" and two or more give "vm_confirmada". For example, a
