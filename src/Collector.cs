@@ -441,7 +441,7 @@ namespace NorviRia
                             manufacturer = manuf,
                             driver = service,
                             node = isHid ? "hid_interface" : "device",
-                            sibling_interfaces = key == "" ? (int?)null : sibs.GetValueOrDefault(key),
+                            sibling_interfaces = key == "" ? null : sibs.GetValueOrDefault(key),
                             hid_usage = isHid ? cls?.ToLowerInvariant() : null,
                             problem_code = probCode,
                         });
@@ -717,7 +717,7 @@ namespace NorviRia
             {
                 // Names are matched by substring, ignoring case, and only the first matching
                 // process is recorded per tool. A tool can produce both a process entry and a
-                // service entry, which is why the log at line 131 uses Distinct on names.
+                // service entry, which is why the "Acceso remoto" log in Build uses Distinct on names.
                 var hitP = procesos.FirstOrDefault(p => procs.Any(n => p.Contains(n, StringComparison.OrdinalIgnoreCase)));
                 if (hitP != null) r.tools.Add(new RemoteTool { name = id, kind = "proceso", detail = hitP });
                 var hitS = servicios.FirstOrDefault(s => servs.Any(n => s.Contains(n, StringComparison.OrdinalIgnoreCase)));
@@ -817,7 +817,7 @@ namespace NorviRia
                 {
                     slot = Str(o["DeviceLocator"]),
                     bank = Str(o["BankLabel"]),
-                    size_mb = cap > 0 ? cap / (1024 * 1024) : (long?)null,
+                    size_mb = cap > 0 ? cap / (1024 * 1024) : null,
                     speed_mhz = Nint(o["Speed"]),
                     configured_mhz = Nint(o["ConfiguredClockSpeed"]),
                     manufacturer = Str(o["Manufacturer"]),
@@ -830,7 +830,7 @@ namespace NorviRia
             // The total is summed in bytes before dividing. Two 16 GiB modules give 34359738368
             // bytes, which is 32768 MB. If every capacity failed, the total is null even though
             // module_count is above 0.
-            mem.total_mb = total > 0 ? total / (1024 * 1024) : (long?)null;
+            mem.total_mb = total > 0 ? total / (1024 * 1024) : null;
             return mem;
         }
 
@@ -1074,17 +1074,17 @@ namespace NorviRia
                     // Only entry types 3 and 4 are kept. Any other type is dropped before it is
                     // hashed or reported.
                     if (e.Type is not (3 or 4)) continue;            // dynamic o static
-                    var macMaqueta = Convert.ToHexString(e.Mac);
+                    var macHex = Convert.ToHexString(e.Mac);
                     // The machine's own adapter MACs are removed, so the list only holds
-                    // neighbours. The comparison uses the same uppercase hex form as line 959.
-                    if (propias.Contains(macMaqueta)) continue;
-                    if (macMaqueta == "FFFFFFFFFFFF") continue;    // broadcast
+                    // neighbours. The comparison uses the same uppercase hex form as propias.
+                    if (propias.Contains(macHex)) continue;
+                    if (macHex == "FFFFFFFFFFFF") continue;    // broadcast
                     // The low bit of the first octet marks a group address. Any such MAC is
                     // dropped, and this also covers the broadcast check above.
                     if ((e.Mac[0] & 0x01) != 0) continue;            // multicast
                     list.Add(new LanPeer
                     {
-                        mac_hash = Sha256(macMaqueta),
+                        mac_hash = Sha256(macHex),
                         oui = $"{e.Mac[0]:X2}:{e.Mac[1]:X2}:{e.Mac[2]:X2}",
                         type = e.Type == 4 ? "static" : "dynamic",
                         same_subnet = subredes.Any(r => (e.Ip & r.mascara) == r.red),
