@@ -28,7 +28,7 @@ public class ApiClient
     /// Null properties are left out of the JSON, so a null tournament_id or match_id never appears
     /// in the body.
     /// </summary>
-    private static readonly JsonSerializerOptions J = new()
+    private static readonly JsonSerializerOptions OpcionesJson = new()
     {
         PropertyNameCaseInsensitive = true,
         DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull,
@@ -58,7 +58,7 @@ public class ApiClient
     private async Task<T> Post<T>(string path, object body, bool auth)
     {
         // The body is serialized once and reused for measuring, logging and sending.
-        var json = JsonSerializer.Serialize(body, J);
+        var json = JsonSerializer.Serialize(body, OpcionesJson);
         // Solo se mide el envío real del snapshot.
         if (path.EndsWith("/report", StringComparison.Ordinal))
             UltimoEnvioKb = (int)Math.Round(json.Length / 1024.0);
@@ -99,7 +99,7 @@ public class ApiClient
             Log.Info($"POST {path} -> {(int)res.StatusCode} ({text.Length} bytes)");
             // If the body is the JSON literal null, the result is null despite the non-null
             // assertion.
-            return JsonSerializer.Deserialize<T>(text, J)!;
+            return JsonSerializer.Deserialize<T>(text, OpcionesJson)!;
         }
         catch (Exception ex) when (ex is not ApiException)
         { Log.Error($"POST {path} fallo de transporte: {ex.GetType().Name}: {ex.Message}"); throw; }
@@ -143,7 +143,7 @@ public class ApiClient
         var text = await res.Content.ReadAsStringAsync();
         if (!res.IsSuccessStatusCode)
         { Log.Error($"GET /api/verify/version -> {(int)res.StatusCode} body={text}"); throw new ApiException((int)res.StatusCode, text); }
-        return JsonSerializer.Deserialize<VersionResponse>(text, J)!;
+        return JsonSerializer.Deserialize<VersionResponse>(text, OpcionesJson)!;
     }
 
     /// <summary>Descarga la URL a un fichero local en streaming, informando del
